@@ -1,0 +1,10 @@
+#pragma once
+
+namespace IOPI
+{
+    class IIOPointMGR
+    {
+    public:
+        virtual int getIOPoint(int aIndex) = 0;
+    };
+}
