@@ -54,6 +54,10 @@ namespace VSControl
             {
                 // Get an instance of the currently running Visual Studio IDE.
                 myDte = (EnvDTE.DTE)Marshal.GetActiveObject("VisualStudio.DTE");
+                // The header and the handler are set before the file is opened, so the handler runs for it.
+                headerNameItem = getProjcetItem(headername, (EnvDTE80.Solution2)myDte.Solution, namespaceName);
+                myDocumentEvents = myDte.Events.DocumentEvents;
+                myDocumentEvents.DocumentOpened += DocumentEvents_DocumentOpened;
 
                 #pragma warning disable CS8602 // Dereference of a possibly null reference.
                 // OpenFile returns the window showing the file, so the selection below belongs to

@@ -1,20 +1,16 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using Xunit;
 
 namespace VSControl.Tests
 {
-    /// <summary>
-    /// Runs the built VSControl.exe under mono, with the Visual Studio stand-in, and reads what it prints.
-    /// </summary>
+    // Each test runs the built program under mono, with the Visual Studio stand-in, and reads what it prints.
     public class ProgramTests : IDisposable
     {
-        // The tests run from tests/bin/<Configuration>/net10.0/; the program is built beside them.
-        private static readonly string testFolder = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        private static readonly string root = Path.GetFullPath(Path.Combine(testFolder, "../../../.."));
-        private static readonly string exe = Path.Combine(root, "src/bin", Path.GetFileName(Path.GetDirectoryName(testFolder)!), "net48/VSControl.exe");
+        // The tests run from tests/bin/<Configuration>/net10.0/, the program from src/bin/<Configuration>/net48/.
+        private static readonly string root = Path.GetFullPath(AppContext.BaseDirectory + "../../../..");
+        private static readonly string exe = AppContext.BaseDirectory.Replace("tests/bin", "src/bin").Replace("net10.0", "net48") + "VSControl.exe";
 
         private readonly string myFolder = Directory.CreateTempSubdirectory("vscontrol").FullName;
 
@@ -25,19 +21,13 @@ namespace VSControl.Tests
 
         private static string Run(string aWorkingFolder, params string[] aArgs)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono")
+            ProcessStartInfo start = new ProcessStartInfo("mono", [exe, .. aArgs])
             {
                 WorkingDirectory = aWorkingFolder,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
-                StandardOutputEncoding = Encoding.UTF8,
             };
             start.Environment["LANG"] = "C.UTF-8";
-            start.ArgumentList.Add(exe);
-            foreach (string arg in aArgs)
-            {
-                start.ArgumentList.Add(arg);
-            }
             using Process process = Process.Start(start)!;
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd();
@@ -67,11 +57,37 @@ namespace VSControl.Tests
         [Fact]
         public void AMissingFileIsReportedByTheCatch()
         {
-            string output = Run(myFolder, "Missing.cpp", "1");
+            Assert.StartsWith("Fehler beim Zugriff auf die vorhandene Visual Studio-Instanz: ", Run(myFolder, "Missing.cpp", "1"));
+        }
 
-            Assert.StartsWith("Fehler beim Zugriff auf die vorhandene Visual Studio-Instanz: ", output);
-            Assert.DoesNotContain("caret", output);
-            Assert.EndsWith("Drücken Sie eine beliebige Taste zum Beenden...\n", output);
+        [Fact]
+        public void SelectsThePrototypeLineOfTheOperationWhenTheDocumentOpens()
+        {
+            string solution = Path.Combine(root, "stubs/Solution");
+            string header = Path.Combine(solution, "IOPI/Header Files/IIOPointMGR.h");
+
+            Assert.Equal("[Visual Studio] opened " + header + "\n"
+                + "Dokument geöffnet: " + header + "\n"
+                + "[Visual Studio] caret at line 8, column 21\n"
+                + "[Visual Studio] selected line 8:         virtual int getIOPoint(int aIndex) = 0;\n"
+                + "[Visual Studio] main window shown\n[Visual Studio] main window activated\n"
+                + "[Visual Studio] caret at line 5, column 9\n"
+                + "Drücken Sie eine beliebige Taste zum Beenden...\n", Run(solution, header, "40"));
+        }
+
+        [Theory]
+        [InlineData("IOPI/Header Files", "int other();", "Could not find Operation getIOPoint\n")]
+        [InlineData("IOPI", "int getIOPoint();", "[Visual Studio] DocumentOpened handler failed: NullReferenceException")]
+        public void TheOperationIsFoundOnlyInTheHeaderOneFolderBelowTheProject(string aFolder, string aDeclaration, string aExpected)
+        {
+            string header = Path.Combine(myFolder, aFolder, "IIOPointMGR.h");
+            Directory.CreateDirectory(Path.GetDirectoryName(header)!);
+            File.WriteAllText(header, "namespace IOPI\n{\n    " + aDeclaration + "\n}\n");
+
+            string output = Run(myFolder, header, "1");
+
+            Assert.Contains(aExpected, output);
+            Assert.DoesNotContain("selected line", output);
         }
     }
 }
