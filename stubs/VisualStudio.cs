@@ -72,14 +72,14 @@ namespace VisualStudioStandIn
             {
                 ["OpenFile"] = a =>
                 {
-                    activeDocument = Open((string)a[0]);
+                    Document document = activeDocument = Open((string)a[0]);
                     foreach (var handler in openedHandlers)
                     {
                         // As in the IDE, a failing event handler does not fail OpenFile.
-                        try { handler(activeDocument); }
+                        try { handler(document); }
                         catch (Exception ex) { Say("DocumentOpened handler failed: " + ex.GetType().Name + ": " + ex.Message); }
                     }
-                    return Make<Window>(new Members { ["get_Document"] = _ => activeDocument });
+                    return Make<Window>(new Members { ["get_Document"] = _ => document });
                 },
             });
             DocumentEvents documentEvents = Make<DocumentEvents>(new Members
