@@ -55,7 +55,7 @@ namespace VSControl
                 // Get an instance of the currently running Visual Studio IDE.
                 myDte = (EnvDTE.DTE)Marshal.GetActiveObject("VisualStudio.DTE");
                 // The header and the handler are set before the file is opened, so the handler runs for it.
-                headerNameItem = getProjcetItem(headername, (EnvDTE80.Solution2)myDte.Solution, namespaceName);
+                headerNameItem = getProjectItem(headername, (EnvDTE80.Solution2)myDte.Solution, namespaceName);
                 myDocumentEvents = myDte.Events.DocumentEvents;
                 myDocumentEvents.DocumentOpened += DocumentEvents_DocumentOpened;
 
@@ -129,7 +129,7 @@ namespace VSControl
             }
             return null;
         }
-        private EnvDTE.ProjectItem getProjcetItem(string aFileName, EnvDTE80.Solution2 aSolution, string aNameSpace)
+        private EnvDTE.ProjectItem getProjectItem(string aFileName, EnvDTE80.Solution2 aSolution, string aNameSpace)
         {
             // get Project
             foreach (EnvDTE.Project project in aSolution.Projects)
