@@ -142,7 +142,6 @@ namespace VSControl
                     // directly in the root or deeper are not found.
                     foreach (EnvDTE.ProjectItem item in project.ProjectItems)
                     {
-                        EnvDTE.Project subProject = item.SubProject;
                         // get souce files
                         foreach (EnvDTE.ProjectItem projectFile in item.ProjectItems)
                         {

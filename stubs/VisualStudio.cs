@@ -120,7 +120,6 @@ namespace VisualStudioStandIn
             return Make<ProjectItem>(new Members
             {
                 ["get_Name"] = _ => Path.GetFileName(aPath),
-                ["get_SubProject"] = _ => null,
                 ["get_ProjectItems"] = _ => ItemsIn(aPath),
                 ["get_FileCodeModel"] = _ => File.Exists(aPath) ? Make<FileCodeModel>(new Members { ["get_CodeElements"] = _ => CodeModel(Read(aPath)) }) : null,
             });
