@@ -19,11 +19,10 @@ namespace VSControl
                 return;
             }
             string filePath = args[0];
-            string offset = args[1];
             // int.Parse throws on a non-numeric offset before any IDE access, ending the program
             // with an unhandled exception.
-            int o = int.Parse(offset);
-            Program p = new Program(filePath, o);
+            int offset = int.Parse(args[1]);
+            Program p = new Program(filePath, offset);
             p.locateOperation();
         }
         #region members
