@@ -169,7 +169,7 @@ namespace VSControl
                 EnvDTE.TextPoint startPoint = prototypeElement.StartPoint;
                 #pragma warning disable CS8602 // Dereference of a possibly null reference.
                 EnvDTE.TextSelection textSelection = (EnvDTE.TextSelection)myDte.ActiveDocument.Selection;
-                #pragma warning disable CS8602 // Dereference of a possibly null reference.
+                #pragma warning restore CS8602 // Dereference of a possibly null reference.
                 textSelection.MoveToLineAndOffset(startPoint.Line, startPoint.LineCharOffset);
                 // The whole line of the prototype is selected so it stands out once the caret is
                 // placed.
